@@ -8,13 +8,11 @@ using System.Net.Http.Formatting;
 using System.Web;
 using System.Web.Configuration;
 using System.Web.Http;
-using Umbraco.Core.Logging;
 using Umbraco.Web;
 using Umbraco.Web.Mvc;
 using Umbraco.Web.WebApi;
 using Umbraco.Core.IO;
 using log4net;
-using Umbraco.Web.PropertyEditors.ValueConverters;
 
 
 [PluginController("MediaUploader")]
