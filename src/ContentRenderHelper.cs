@@ -102,7 +102,7 @@ public class ContentRenderHelper
 
         var s = new Size();
 
-        var factor = (double)targetHeight / (double)sourceSize.Height;
+        var factor = sourceSize.Height > 0 ? (double)targetHeight / (double)sourceSize.Height : 0;
 
         s.Height = targetHeight;
         s.Width = (int)((double)sourceSize.Width * factor);

@@ -131,7 +131,7 @@ public class ImageProcessing
 
         catch (Exception)
         {
-            return null;
+            throw;
         }
 
         finally
@@ -155,7 +155,7 @@ public class ImageProcessing
     private ImageCodecInfo GetEncoder(ImageFormat format)
     {
 
-        ImageCodecInfo[] codecs = ImageCodecInfo.GetImageDecoders();
+        ImageCodecInfo[] codecs = ImageCodecInfo.GetImageEncoders();
 
 
         foreach (ImageCodecInfo codec in codecs)
@@ -258,7 +258,7 @@ public class ImageProcessing
 
         var o = new Size();
 
-        if (!(sourceSize.Width < sourceSize.Height))
+        if ((double)targetSize.Width / sourceSize.Width <= (double)targetSize.Height / sourceSize.Height)
         {
 
             var a = 100 - (double)targetSize.Width / (double)sourceSize.Width * 100;

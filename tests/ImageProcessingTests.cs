@@ -14,12 +14,13 @@ public class ImageProcessingTests
     }
 
     [Theory]
-    [InlineData(800, 600, 200, 150)]
-    [InlineData(300, 600, 100, 200)]
-    [InlineData(150, 100, 150, 100)]
-    public void ResizeScalesALargerImageByItsLongerSideAndKeepsASmallerOne(int width, int height, int newWidth, int newHeight)
+    [InlineData(800, 600, 200, 200, 200, 150)]
+    [InlineData(300, 600, 200, 200, 100, 200)]
+    [InlineData(400, 400, 200, 100, 100, 100)]
+    [InlineData(150, 100, 200, 200, 150, 100)]
+    public void ResizeFitsALargerImageIntoTheBoxAndKeepsASmallerOne(int width, int height, int boxWidth, int boxHeight, int newWidth, int newHeight)
     {
-        var resized = new ImageProcessing().Resize(MakeImage(width, height, ImageFormat.Jpeg), new Size(200, 200));
+        var resized = new ImageProcessing().Resize(MakeImage(width, height, ImageFormat.Jpeg), new Size(boxWidth, boxHeight));
         using (var image = Image.FromStream(resized))
         {
             Assert.Equal(new Size(newWidth, newHeight), image.Size);
