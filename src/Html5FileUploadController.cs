@@ -80,7 +80,7 @@ public class Html5FileUploadController : UmbracoAuthorizedApiController
         var guid = Guid.NewGuid().ToString().Replace("-", "");
         var virtualPath = "/Media/FileUpload/" + guid;
         var path = HttpContext.Current.Server.MapPath(virtualPath);
-        var path2 = HttpContext.Current.Server.MapPath("~/App_Data/Html5Upload/");
+        var appDataPath = HttpContext.Current.Server.MapPath("~/App_Data/Html5Upload/");
         Settings config = null;
 
         if (quality == "dashboard_no_config" && resize == "dashboard_no_config")
@@ -98,7 +98,7 @@ public class Html5FileUploadController : UmbracoAuthorizedApiController
 		if(fs == null) throw new InvalidOperationException("Couldn't locate a Umbraco File System for 'media'. Please contact your System Administrator!");
 
 		fs.DirectoryExists(path);
-		fs.DirectoryExists(path2);
+		fs.DirectoryExists(appDataPath);
 
         foreach (string filename in HttpContext.Current.Request.Files.AllKeys)
         {
@@ -124,7 +124,7 @@ public class Html5FileUploadController : UmbracoAuthorizedApiController
     }
 
 
-    private bool ProcessImage(HttpPostedFile httpPostedFile, string targetFolder, string virualPath, string parentId, string userId, Settings config)
+    private bool ProcessImage(HttpPostedFile httpPostedFile, string targetFolder, string virtualPath, string parentId, string userId, Settings config)
     {
 
         try
@@ -149,9 +149,9 @@ public class Html5FileUploadController : UmbracoAuthorizedApiController
             fs.AddFile(retPath, stream, true);
             
             var name = Path.GetFileNameWithoutExtension(fileName).Replace("_", " ").Replace("-", " ");
-            var image1 = Services.MediaService.CreateMedia(name, int.Parse(parentId), "Image", int.Parse(userId));
-            image1.SetValue("umbracoFile", virualPath + "/" + fileName);
-            Services.MediaService.Save(image1, int.Parse(userId), true);
+            var newMedia = Services.MediaService.CreateMedia(name, int.Parse(parentId), "Image", int.Parse(userId));
+            newMedia.SetValue("umbracoFile", virtualPath + "/" + fileName);
+            Services.MediaService.Save(newMedia, int.Parse(userId), true);
 
             return true;
 
@@ -164,7 +164,7 @@ public class Html5FileUploadController : UmbracoAuthorizedApiController
 
     }
 
-    private bool ProcessFile(HttpPostedFile httpPostedFile, string targetFolder, string virualPath, string parentId, string userId)
+    private bool ProcessFile(HttpPostedFile httpPostedFile, string targetFolder, string virtualPath, string parentId, string userId)
     {
         var fileName = GetUploadFileName(httpPostedFile);
         var retPath = Path.Combine(targetFolder, fileName);
@@ -175,7 +175,7 @@ public class Html5FileUploadController : UmbracoAuthorizedApiController
         fs.AddFile(retPath, httpPostedFile.InputStream, true);
         
         var newMedia = Services.MediaService.CreateMedia(fileName, int.Parse(parentId), "File", int.Parse(userId));
-        newMedia.SetValue("umbracoFile", virualPath + "/" + fileName);
+        newMedia.SetValue("umbracoFile", virtualPath + "/" + fileName);
         Services.MediaService.Save(newMedia, int.Parse(userId), true);
 
         return true;
