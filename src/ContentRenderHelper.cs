@@ -30,7 +30,6 @@ public class ContentRenderHelper
     {
 
         var parent = umbraco.TypedMedia(parentId);
-        var image = new ImageProcessing();
         var ImageList = new List<Image>();
 
         IEnumerable<Umbraco.Core.Models.IPublishedContent> contents;
@@ -102,10 +101,10 @@ public class ContentRenderHelper
 
         var s = new Size();
 
-        var factor = sourceSize.Height > 0 ? (double)targetHeight / (double)sourceSize.Height : 0;
+        var factor = sourceSize.Height > 0 ? (double)targetHeight / sourceSize.Height : 0;
 
         s.Height = targetHeight;
-        s.Width = (int)((double)sourceSize.Width * factor);
+        s.Width = (int)(sourceSize.Width * factor);
 
         return s;
     }

@@ -42,8 +42,6 @@ public class ImageProcessing
 
             objImage = System.Drawing.Image.FromStream(fileStream);
 
-            var format = GetEncoder(objImage.RawFormat);
-
             if (objImage.Width <= targetSize.Width && objImage.Height <= targetSize.Height)
             {
 
@@ -57,11 +55,11 @@ public class ImageProcessing
             }
             else
             {
-                var targetsize = CalculateNewSize(objImage.Size, targetSize);
+                var newSize = CalculateNewSize(objImage.Size, targetSize);
 
-                objBitmap = new System.Drawing.Bitmap(targetsize.Width, targetsize.Height);
+                objBitmap = new System.Drawing.Bitmap(newSize.Width, newSize.Height);
                 objGraphics = System.Drawing.Graphics.FromImage(objBitmap);
-                objGraphics.DrawImage(objImage, new Rectangle(0, 0, targetsize.Width, targetsize.Height));
+                objGraphics.DrawImage(objImage, new Rectangle(0, 0, newSize.Width, newSize.Height));
 
                 objStream = new MemoryStream();
                 objBitmap.Save(objStream, objImage.RawFormat);
@@ -113,13 +111,9 @@ public class ImageProcessing
             if ((objImage.RawFormat.Guid == System.Drawing.Imaging.ImageFormat.Jpeg.Guid))
             {
 
-                Encoder objEncoder = Encoder.Quality;
-
                 EncoderParameters objEncoderParameters = new EncoderParameters(1);
 
-                EncoderParameter objEncoderParameter = new EncoderParameter(objEncoder, 95L);
-
-                objEncoderParameters.Param[0] = objEncoderParameter;
+                objEncoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, 95L);
 
                 objStream = new MemoryStream();
 
@@ -127,11 +121,6 @@ public class ImageProcessing
 
             }
 
-        }
-
-        catch (Exception)
-        {
-            throw;
         }
 
         finally
@@ -261,7 +250,7 @@ public class ImageProcessing
         if ((double)targetSize.Width / sourceSize.Width <= (double)targetSize.Height / sourceSize.Height)
         {
 
-            var a = 100 - (double)targetSize.Width / (double)sourceSize.Width * 100;
+            var a = 100 - (double)targetSize.Width / sourceSize.Width * 100;
             o.Width = targetSize.Width;
             o.Height = (int)(sourceSize.Height - (sourceSize.Height / 100d * a));
 
@@ -269,7 +258,7 @@ public class ImageProcessing
         else
         {
 
-            var a = 100 - (double)targetSize.Height / (double)sourceSize.Height * 100;
+            var a = 100 - (double)targetSize.Height / sourceSize.Height * 100;
             o.Width = (int)(sourceSize.Width - (sourceSize.Width / 100d * a));
             o.Height = targetSize.Height;
 
